@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
-namespace BrivoTra
+namespace EEHxComm
 {
     /// <summary>
     /// Status of a wireless base station, filled from JSON. Property names match the JSON keys

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Modbus.IO;
 
-namespace BrivoTra
+namespace EEHxComm
 {
     /// <summary>
     /// Presents the sensor's I2C transfers as a Modbus serial stream. The Modbus slave address byte

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using IOWarrior;
 
-namespace BrivoTra
+namespace EEHxComm
 {
     internal static class MCP2221Helper
     {
