@@ -25,12 +25,16 @@ namespace EEHxComm.Tests
             {
                 while (_listener.IsListening)
                 {
-                    HttpListenerContext context;
-                    try { context = _listener.GetContext(); } catch (HttpListenerException) { return; }
-                    string file = Path.Combine(folder, context.Request.Url.AbsolutePath.TrimStart('/'));
-                    context.Response.StatusCode = File.Exists(file) ? 200 : 404;
-                    if (File.Exists(file)) context.Response.OutputStream.Write(File.ReadAllBytes(file));
-                    context.Response.Close();
+                    try
+                    {
+                        var context = _listener.GetContext();
+                        string file = Path.Combine(folder, context.Request.Url.AbsolutePath.TrimStart('/'));
+                        context.Response.StatusCode = File.Exists(file) ? 200 : 404;
+                        if (File.Exists(file)) context.Response.OutputStream.Write(File.ReadAllBytes(file));
+                        context.Response.Close();
+                    }
+                    // A client that gave up, or the listener closing, ends only this request.
+                    catch (Exception) { }
                 }
             }) { IsBackground = true }.Start();
             // The first web request of a .NET 10 process takes longer than the library's 500 ms
