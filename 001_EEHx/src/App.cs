@@ -14,8 +14,6 @@ using EplusE;
 using EplusE.Helper;
 using EplusE.UI.WPFHelpers;
 using EplusE.Log;
-using EplusE.UI.Helpers;
-using EplusE.UI.WPFCustomControls;
 using System.Windows.Markup;
 using System.Globalization;
 using NLog;

@@ -8,6 +8,7 @@ using EplusE;
 using EplusE.UI.MVVM;
 using System;
 using EplusE.UI.WPFControls;
+using EplusE.UI.WPFHelpers;
 
 namespace EEHx
 {
@@ -48,6 +49,7 @@ namespace EEHx
         #region public static void DisplayError(string message, Exception ex)
         public static void DisplayError(string message, Exception ex)
         {
+            MBoxManager.ShowError(message ?? ex?.Message);
         }
         #endregion public static void DisplayError(string message, Exception ex)
     }

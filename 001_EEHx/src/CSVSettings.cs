@@ -14,7 +14,7 @@ using System.Runtime.CompilerServices;
 
 namespace EEHx
 {
-    public class CSVSettings : QuaviTra.UI.Helpers.INPBase, IDataErrorInfo
+    public class CSVSettings : EplusE.INPCBase, IDataErrorInfo
     {
         #region data
         private bool _FirstLineContainsFieldNames;

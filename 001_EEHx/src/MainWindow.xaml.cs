@@ -4,7 +4,7 @@
  */
 using EEHx.ViewModels;
 using EEHx.Views;
-using EEHxCommon;
+using EEHxComm;
 using System.Windows;
 using EplusE.UI.MVVM;
 

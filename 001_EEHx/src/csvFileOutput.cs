@@ -8,8 +8,7 @@
  * and the line builder must add optional columns under matching conditions or the columns will not
  * line up.
  */
-using QuaviTra;
-using QuaviTra.UI.Helpers;
+using EplusE;
 using EEHxComm;
 using System;
 using System.Globalization;
@@ -85,7 +84,7 @@ namespace EEHx
                 strRet += CSVLine.BuildFieldNameLine(_Settings,
                                                      (device.Type == EEHxType.EE895), 
                                                      device.RHAvailable, 
-                                                     (device.Type == EEHxType.EEH310));
+                                                     (device.Type == EEHxType.HTE501));
                 strRet += LineSeparator;
             }
 
@@ -143,7 +142,7 @@ namespace EEHx
             // unconditionally.
             if (_Settings.FirstLineContainsFieldNames == true)
             {
-                strRet += CSVLine.BuildFieldNameLine(_Settings, (device.Type == EEHxType.EE895), device.RHAvailable, (device.Type == EEHxType.EEH310));
+                strRet += CSVLine.BuildFieldNameLine(_Settings, (device.Type == EEHxType.EE895), device.RHAvailable, (device.Type == EEHxType.HTE501));
                 strRet += LineSeparator;
             }
             return strRet;
@@ -348,7 +347,7 @@ namespace EEHx
                             // GetDescription returns the member's Description text or else its
                             // name. For a value with no matching member, it returns the enum's
                             // ToString text.
-                            strRet.Append(EnumHelper.GetDescription((MeasurandCodes)QuaviTra.StringHelper.ToInt(meas.Key)));
+                            strRet.Append(EnumHelper.GetDescription((MeasurandCodes)EplusE.StringHelper.ToInt(meas.Key)));
                             strRet.Append(_Settings.UsedFieldSeparator);
                             strRet.Append(meas.Value.Value);
                             strRet.Append(_Settings.UsedFieldSeparator);
@@ -528,15 +527,15 @@ namespace EEHx
             // default. It becomes "0." followed by that many zeros: 2 gives "0.00", so 35.0 prints
             // as 35.00, and 3 gives "0.000". The settings are read again for every line
             // constructed.
-            int dpRH = QuaviTra.StringHelper.ToInt32(QuaviTra.AppSettings.GetValue("DecimalPlacesForLogging_RH", ""), 2);
+            int dpRH = EplusE.StringHelper.ToInt32(EplusE.AppSettings.GetValue("DecimalPlacesForLogging_RH", ""), 2);
             _HumidityValueFormat = "0.".PadRight(2 + dpRH, '0');
-            int dpT = QuaviTra.StringHelper.ToInt32(QuaviTra.AppSettings.GetValue("DecimalPlacesForLogging_T", ""), 2);
+            int dpT = EplusE.StringHelper.ToInt32(EplusE.AppSettings.GetValue("DecimalPlacesForLogging_T", ""), 2);
             _TempValueFormat = "0.".PadRight(2 + dpT, '0');
-            int dpCO2 = QuaviTra.StringHelper.ToInt32(QuaviTra.AppSettings.GetValue("DecimalPlacesForLogging_CO2", ""), 2);
+            int dpCO2 = EplusE.StringHelper.ToInt32(EplusE.AppSettings.GetValue("DecimalPlacesForLogging_CO2", ""), 2);
             _CO2ValueFormat = "0.".PadRight(2 + dpCO2, '0');
-            int dpPressure = QuaviTra.StringHelper.ToInt32(QuaviTra.AppSettings.GetValue("DecimalPlacesForLogging_Pressure", ""), 2);
+            int dpPressure = EplusE.StringHelper.ToInt32(EplusE.AppSettings.GetValue("DecimalPlacesForLogging_Pressure", ""), 2);
             _PressureValueFormat = "0.".PadRight(2 + dpPressure, '0');
-            int dpDewpoint = QuaviTra.StringHelper.ToInt32(QuaviTra.AppSettings.GetValue("DecimalPlacesForLogging_Dewpoint", ""), 2);
+            int dpDewpoint = EplusE.StringHelper.ToInt32(EplusE.AppSettings.GetValue("DecimalPlacesForLogging_Dewpoint", ""), 2);
             _DewpointValueFormat = "0.".PadRight(2 + dpDewpoint, '0');
             // A null type or serial becomes an empty string. An empty type matches none of the
             // type checks below, so such a line gets only the humidity, Celsius and Fahrenheit

@@ -17,12 +17,12 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using BS;
+using static EEHx.BS;
 using EEHxComm;
-using QuaviTra;
-using QuaviTra.UI.MVVM;
-using QuaviTra.UI.MVVM.Threading;
-using QuaviTra.UI.WPFHelpers;
+using EplusE;
+using EplusE.UI.MVVM;
+using EplusE.UI.MVVM.Threading;
+using EplusE.UI.WPFHelpers;
 using Microsoft.Win32;
 using NLog;
 using OxyPlot;
@@ -1672,22 +1672,22 @@ namespace EEHx.ViewModels
 				Properties.Settings.Default.Save();
 			}
 
-			var decPlaces = QuaviTra.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_RH"), 2);
+			var decPlaces = EplusE.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_RH"), 2);
 			// Builds a custom numeric format with the configured number of decimals; e.g. 2 gives
 			// "0.00" and 1 gives "0.0". Humidity and temperature default to 2, CO2 and pressure to
 			// 1, and dew point reuses the temperature setting.
 			_HumidityValueFormat = "0.".PadRight(2 + decPlaces, '0');
 
-			decPlaces = QuaviTra.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_T"), 2);
+			decPlaces = EplusE.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_T"), 2);
 			_TempValueFormat = "0.".PadRight(2 + decPlaces, '0');
 
-			decPlaces = QuaviTra.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_CO2"), 1);
+			decPlaces = EplusE.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_CO2"), 1);
 			_CO2ValueFormat = "0.".PadRight(2 + decPlaces, '0');
 
-			decPlaces = QuaviTra.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_Pressure"), 1);
+			decPlaces = EplusE.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_Pressure"), 1);
 			_PressureValueFormat = "0.".PadRight(2 + decPlaces, '0');
 
-			decPlaces = QuaviTra.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_T"), 2);
+			decPlaces = EplusE.StringHelper.ToInt32(AppSettings.GetValue("DecimalPlacesForUI_T"), 2);
 			_DewPointValueFormat = "0.".PadRight(2 + decPlaces, '0');
 
 			HumidityMeasVals = new ObservableCollection<ChartMeasVal>();
@@ -2487,7 +2487,7 @@ namespace EEHx.ViewModels
 				
 				if (EEHxDevice != null)
 				{
-					if (EEHxDevice.Type == EEHxType.TEE501)
+					if (EEHxDevice.Type == EEHxType.EE895)
 					{
 						_SensorSamplingRate = _comm.GetSensorSamplingRate(EEHxDevice);
 						NotifyPropertyChanged(nameof(SensorSamplingRate));
@@ -2741,7 +2741,7 @@ namespace EEHx.ViewModels
 						if (EEHxDevice != null)
 						{
 							// we found a device and switch interfaces accordingly
-							if (EEHxDevice.Type == EEHxType.TEE501)
+							if (EEHxDevice.Type == EEHxType.EE895)
 							{
 								sensorSamplingRate = _comm.GetSensorSamplingRate(EEHxDevice);
 								sensorFilterCoeffizient = _comm.GetSensorFilterCoeff(EEHxDevice);
@@ -2824,8 +2824,8 @@ namespace EEHx.ViewModels
 							// Readings are taken only when the device type matches the selected
 							// interface; otherwise every value stays 0 and nothing is charted.
 							if ((EEHxDevice.Type == EEHxType.HTE501 && _SelectedInterfaceIdx == 1) ||
-								(((EEHxDevice.Type == EEHxType.EE211) || (EEHxDevice.Type == EEHxType.EE213)) && _SelectedInterfaceIdx == 0) ||
-								(EEHxDevice.Type == EEHxType.TEE501 && _SelectedInterfaceIdx >= 3))
+								(((EEHxDevice.Type == EEHxType.EEH110) || (EEHxDevice.Type == EEHxType.EEH210)) && _SelectedInterfaceIdx == 0) ||
+								(EEHxDevice.Type == EEHxType.EE895 && _SelectedInterfaceIdx >= 3))
 							{
 								// Periods 16 and 17 take a single-shot reading that also returns
 								// the temperatures; any other period reads humidity and
@@ -2938,8 +2938,8 @@ namespace EEHx.ViewModels
 
 							// Charting uses the same type and interface match as the read above.
 							if ((EEHxDevice.Type == EEHxComm.EEHxType.HTE501 && _SelectedInterfaceIdx == 1) ||
-								((EEHxDevice.Type == EEHxComm.EEHxType.EE211 || EEHxDevice.Type == EEHxComm.EEHxType.EE213) && _SelectedInterfaceIdx == 0) ||
-								(EEHxDevice.Type == EEHxComm.EEHxType.TEE501 && _SelectedInterfaceIdx >= 3))
+								((EEHxDevice.Type == EEHxComm.EEHxType.EEH110 || EEHxDevice.Type == EEHxComm.EEHxType.EEH210) && _SelectedInterfaceIdx == 0) ||
+								(EEHxDevice.Type == EEHxComm.EEHxType.EE895 && _SelectedInterfaceIdx >= 3))
 							{
 								BaseApp.CheckBeginInvokeOnUI(() =>
 								{
