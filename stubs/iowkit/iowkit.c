@@ -263,14 +263,14 @@ static void i2c_read(const unsigned char *report)
         queue_reply(3, 0x80, NULL, 0);
         return;
     }
-    for (int done = 0; done < count || count == 0; ) {
+    int done = 0;
+    do {
         unsigned char data[6];
         int n = count - done > 6 ? 6 : count - done;
         for (int i = 0; i < n; i++) data[i] = done + i < iow.output_count ? iow.output[done + i] : 0xFF;
         queue_reply(3, (unsigned char)n, data, n);
         done += n;
-        if (count == 0) break;
-    }
+    } while (done < count);
 }
 
 void *IowKitOpenDevice(void)
