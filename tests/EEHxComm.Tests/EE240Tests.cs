@@ -37,6 +37,11 @@ namespace EEHxComm.Tests
                     catch (Exception) { }
                 }
             }) { IsBackground = true }.Start();
+            // The library's web requests block a thread-pool thread while others finish them;
+            // with the device tests running beside these, a pool that grows one thread at a time
+            // would let them pass the library's 500 ms timeout.
+            ThreadPool.GetMinThreads(out int workers, out int completionPorts);
+            ThreadPool.SetMinThreads(Math.Max(workers, 16), Math.Max(completionPorts, 16));
             // The first web request of a .NET 10 process takes longer than the library's 500 ms
             // timeout, so requests are made until one succeeds before the tests run.
             for (int i = 0; i < 10; i++)
