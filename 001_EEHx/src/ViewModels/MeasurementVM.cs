@@ -2745,10 +2745,10 @@ namespace EEHx.ViewModels
 							{
 								sensorSamplingRate = _comm.GetSensorSamplingRate(EEHxDevice);
 								sensorFilterCoeffizient = _comm.GetSensorFilterCoeff(EEHxDevice);
-								// Finding a device switches the selection to its entry, 3 being
-								// the first serial port. The setter runs and restarts the session
-								// through InitMeasurement.
-								SelectedInterfaceIdx = 3;
+								// Finding a device selects the serial entry it was found on. The
+								// setter runs and restarts the session there through
+								// InitMeasurement.
+								SelectedInterfaceIdx = _SelectedInterfaceIdx;
 							}
 							else if (EEHxDevice.Type == EEHxType.HTE501)
 							{
@@ -3471,10 +3471,13 @@ namespace EEHx.ViewModels
 
 			plot.ResetAllAxes();
 			plot.InvalidatePlot(updateData: false);
-			foreach (var p in ListofPlots)
+			if (ListofPlots != null)
 			{
-				p.ResetAllAxes();
-				p.InvalidatePlot(updateData: false);
+				foreach (var p in ListofPlots)
+				{
+					p.ResetAllAxes();
+					p.InvalidatePlot(updateData: false);
+				}
 			}
 		}
 
