@@ -183,7 +183,8 @@ namespace EEHx
                 strRet.Append(_Settings.UsedFieldSeparator);
                 strRet.Append("Data Age [s]");
                 strRet.Append(_Settings.UsedFieldSeparator);
-                strRet.Append("Battery Voltage [V], If Value is < 0,5 the power is external supply");
+                // Quoted, since the label holds commas.
+                strRet.Append("\"Battery Voltage [V], If Value is < 0,5 the power is external supply\"");
                 strRet.Append(_Settings.UsedFieldSeparator);
                 strRet.Append("Up-Time since power on [s]");
                 strRet.Append(_Settings.UsedFieldSeparator);

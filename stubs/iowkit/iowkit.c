@@ -300,11 +300,21 @@ unsigned int IowKitGetRevision(void *handle)
     return valid(handle) ? 0x1030 : 0;
 }
 
-int IowKitGetSerialNumber(void *handle, char *serialNumber)
+/* The serial number is written as 16-bit wide characters, terminated by a zero. */
+int IowKitGetSerialNumber(void *handle, unsigned short *serialNumber)
 {
+    const char *serial = "00001A2B";
+    int i;
     if (!valid(handle)) return 0;
-    strcpy(serialNumber, "00001A2B");
+    for (i = 0; serial[i]; i++) serialNumber[i] = (unsigned short)serial[i];
+    serialNumber[i] = 0;
     return 1;
+}
+
+/* The version text is the driver's own static string. */
+const char *IowKitVersion(void)
+{
+    return "IO-Warrior Kit stand-in";
 }
 
 int IowKitSetTimeout(void *handle, unsigned int timeout)

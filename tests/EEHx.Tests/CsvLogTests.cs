@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using EEHxComm;
 using Xunit;
 
@@ -115,12 +116,12 @@ namespace EEHx.Tests
             var comm = new EEHxComm.EEHxComm();
             var transmitters = comm.GetTransmitters(address);
             var probes = comm.GetProbes(address);
-            var settings = Settings();
-            var generator = new CSVGenerator(settings);
+            var generator = new CSVGenerator(Settings(fieldSeparator: ","));
 
+            // Split as a CSV reader does: a comma inside quotes belongs to the field.
             var lines = (generator.CreateFileStart(transmitters, probes) + generator.CreateFileLine(transmitters, probes))
                 .Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(l => l.Split(new[] { settings.UsedFieldSeparator }, StringSplitOptions.None)).ToList();
+                .Select(l => Regex.Split(l, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")).ToList();
 
             Assert.Equal(1 + 5, lines.Count);
             Assert.All(lines, l => Assert.Equal(21, l.Length)); // 20 columns, each followed by a separator

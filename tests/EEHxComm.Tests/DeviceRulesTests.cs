@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Xunit;
 
 namespace EEHxComm.Tests
@@ -22,6 +23,19 @@ namespace EEHxComm.Tests
             Assert.Equal(display == "HTE301", device.IsHTE301);
             Assert.Equal(display == "HTE501", device.IsHTE501);
             Assert.Equal(display.StartsWith("TEE"), device.IsTEE);
+        }
+
+        [Fact]
+        public void DisplayIsRaisedForTypeAndThenSerial()
+        {
+            var device = new EEHxDevice();
+            var shown = new List<string>();
+            device.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(EEHxDevice.TypeForDisplay)) shown.Add(device.TypeForDisplay); };
+
+            device.Type = EEHxType.HTE501;
+            device.SerialNumber = "0000000600000001";
+
+            Assert.Equal(new[] { "???", "HTE301" }, shown);
         }
     }
 }

@@ -43,6 +43,8 @@ namespace EEHxComm.Tests
                 EEHxDevice device = OpenAndScan(comm, "EEH210");
 
                 Assert.Equal(EEHxType.EEH210, device.Type);
+                Assert.Equal("00001A2B", comm.IOW_SerialNumber);
+                Assert.Equal("IO-Warrior Kit stand-in", IOWarrior.IowKitFunctions.IowKitVersion());
                 Assert.Equal(0x40, device.Address);
                 Assert.Matches(new Regex(@"^\d+_[0-9A-F]{4}_\d+_\d+_\d+$"), device.SerialNumber);
                 Assert.Equal("3_1A2B_17_5_9", device.SerialNumber);

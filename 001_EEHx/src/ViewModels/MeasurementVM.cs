@@ -261,15 +261,18 @@ namespace EEHx.ViewModels
 				// The plot set and its series depend on this flag, so the EE240 models are rebuilt
 				// from freshly fetched data; InsertDynamicValues checks the same flag and only
 				// fills series that exist.
-				if (transmitters != null && probes != null && EEHxDevice != null)
+				lock (_timer)
 				{
-					ClearPlotModels();
-					baseStation = _comm.GetBaseStation(EEHxDevice.IP_Address);
-					transmitters = _comm.GetTransmitters(EEHxDevice.IP_Address);
-					probes = _comm.GetProbes(EEHxDevice.IP_Address);
-					CreatePlots(probes);
-					CreateLinesinPlotModels(transmitters, probes);
-					RedrawPlots();
+					if (transmitters != null && probes != null && EEHxDevice != null)
+					{
+						ClearPlotModels();
+						baseStation = _comm.GetBaseStation(EEHxDevice.IP_Address);
+						transmitters = _comm.GetTransmitters(EEHxDevice.IP_Address);
+						probes = _comm.GetProbes(EEHxDevice.IP_Address);
+						CreatePlots(probes);
+						CreateLinesinPlotModels(transmitters, probes);
+						RedrawPlots();
+					}
 				}
 			}
 		}
@@ -285,15 +288,18 @@ namespace EEHx.ViewModels
 				Set(ref _VisualizeAlertCode, value);
 				// Same rebuild as for the transmitter data, since the status plot exists only
 				// while this flag is set.
-				if (transmitters != null && probes != null && EEHxDevice != null)
+				lock (_timer)
 				{
-					ClearPlotModels();
-					baseStation = _comm.GetBaseStation(EEHxDevice.IP_Address);
-					transmitters = _comm.GetTransmitters(EEHxDevice.IP_Address);
-					probes = _comm.GetProbes(EEHxDevice.IP_Address);
-					CreatePlots(probes);
-					CreateLinesinPlotModels(transmitters, probes);
-					RedrawPlots();
+					if (transmitters != null && probes != null && EEHxDevice != null)
+					{
+						ClearPlotModels();
+						baseStation = _comm.GetBaseStation(EEHxDevice.IP_Address);
+						transmitters = _comm.GetTransmitters(EEHxDevice.IP_Address);
+						probes = _comm.GetProbes(EEHxDevice.IP_Address);
+						CreatePlots(probes);
+						CreateLinesinPlotModels(transmitters, probes);
+						RedrawPlots();
+					}
 				}
 			}
 		}
@@ -827,9 +833,12 @@ namespace EEHx.ViewModels
 				// the EE240 plots for rebuilding on the next tick.
 				Properties.Settings.Default.IP = value;
 				Properties.Settings.Default.Save();
-				if (_comm != null)
+				lock (_timer)
 				{
-					EEHxDevice = _comm.Scan(_IP);
+					if (_comm != null)
+					{
+						EEHxDevice = _comm.Scan(_IP);
+					}
 				}
 				NeedNewPlots = true;
 				// clear chart
@@ -2520,8 +2529,9 @@ namespace EEHx.ViewModels
 				// TimerCallback itself.
 				_timer.Change(0, Timeout.Infinite);
 			}
-			catch
+			catch (Exception ex)
 			{
+				logger.Error(ex, "InitMeasurement failed");
 				TerminateMeasurement();
 			}
 		}
@@ -2698,8 +2708,8 @@ namespace EEHx.ViewModels
 						}
 						finally
 						{
-							// Do not block UI because of Raised PropertyChanged event.
-							BaseApp.CheckInvokeOnUI(() =>
+							// Not waited for: the UI thread may itself be waiting for the timer lock.
+							BaseApp.CheckBeginInvokeOnUI(() =>
 							{
 								EE895ToggleItfInProgress = false;
 							});
@@ -2784,7 +2794,8 @@ namespace EEHx.ViewModels
 							HumidityMeasVals.Clear();
 							CO2MeasValsMean.Clear();
 							CO2MeasValsRaw.Clear();
-							PressureMeasVals.Clear();
+							_PressureMeasValsMbar.Clear();
+							_PressureMeasValsPsi.Clear();
 
 							DewpointMeasVals.Clear();
 							_DewPointMeasValsCelsius.Clear();
@@ -2885,7 +2896,7 @@ namespace EEHx.ViewModels
 							 dewPointDegC, dewpointDegF, dewPointK);
 
 							//write to the csv file
-							if (_IsLoggingActive && (EEHxDevice.IsAlive == true))
+							if (_IsLoggingActive && (EEHxDevice?.IsAlive == true))
 							{
 								LastLogError = TryToWriteLogEntry(CreateCSVLine());
 							}
@@ -2936,10 +2947,11 @@ namespace EEHx.ViewModels
 								PressureValueAndUnit = pressureMbar.ToString(_PressureValueFormat);
 							}
 
-							// Charting uses the same type and interface match as the read above.
-							if ((EEHxDevice.Type == EEHxComm.EEHxType.HTE501 && _SelectedInterfaceIdx == 1) ||
+							// Charting uses the same type and interface match as the read above; a device
+							// dropped above is not charted.
+							if (EEHxDevice != null && ((EEHxDevice.Type == EEHxComm.EEHxType.HTE501 && _SelectedInterfaceIdx == 1) ||
 								((EEHxDevice.Type == EEHxComm.EEHxType.EEH110 || EEHxDevice.Type == EEHxComm.EEHxType.EEH210) && _SelectedInterfaceIdx == 0) ||
-								(EEHxDevice.Type == EEHxComm.EEHxType.EE895 && _SelectedInterfaceIdx >= 3))
+								(EEHxDevice.Type == EEHxComm.EEHxType.EE895 && _SelectedInterfaceIdx >= 3)))
 							{
 								BaseApp.CheckBeginInvokeOnUI(() =>
 								{
@@ -2964,7 +2976,8 @@ namespace EEHx.ViewModels
 											HumidityMeasVals.Clear();
 											CO2MeasValsMean.Clear();
 											CO2MeasValsRaw.Clear();
-											PressureMeasVals.Clear();
+											_PressureMeasValsMbar.Clear();
+											_PressureMeasValsPsi.Clear();
 											DewpointMeasVals.Clear();
 											_DewPointMeasValsCelsius.Clear();
 											_DewPointMeasValsFahrenheit.Clear();
@@ -3422,7 +3435,8 @@ namespace EEHx.ViewModels
 				HumidityMeasVals.Clear();
 				CO2MeasValsMean.Clear();
 				CO2MeasValsRaw.Clear();
-				PressureMeasVals.Clear();
+				_PressureMeasValsMbar.Clear();
+				_PressureMeasValsPsi.Clear();
 				DewpointMeasVals.Clear();
 				_DewPointMeasValsCelsius.Clear();
 				_DewPointMeasValsFahrenheit.Clear();

@@ -37,11 +37,8 @@ namespace EEHxComm
                 // count 5 gives 4 + 6 = 10 bytes.
                 byte[] rx = new byte[4 + Math.Max(count, 2 * _NrOfRegHint)];
                 int status = mcp2221_dll_m.MCP2221.M_Mcp2221_I2cReadRestart(_deviceHandle, (uint)rx.Length, (byte)(_i2cAddress << 1), 0x00, rx);
-                if (status != 0)
-                {
-                    System.Diagnostics.Trace.WriteLine(string.Format("M_Mcp2221_I2cReadRestart failed with error code {0}", status));
-                    return 0;
-                }
+                // A failed read is raised as an IOException, as a serial port's read error would be.
+                if (status != 0) throw new System.IO.IOException(string.Format("M_Mcp2221_I2cReadRestart failed with error code {0}", status));
                 // buffer[0] always receives the address byte, whatever offset is given.
                 buffer[0] = _i2cAddress;
                 Array.Copy(rx, 0, buffer, 1 + offset, count - 1);
@@ -67,7 +64,7 @@ namespace EEHxComm
             byte[] tx = new byte[buffer.Length - 1];
             Array.Copy(buffer, 1, tx, 0, tx.Length);
             int status = mcp2221_dll_m.MCP2221.M_Mcp2221_I2cWrite(_deviceHandle, (uint)tx.Length, (byte)(_i2cAddress << 1), 0x00, tx);
-            if (status != 0) System.Diagnostics.Trace.WriteLine(string.Format("M_Mcp2221_I2cWrite failed with error code {0}", status));
+            if (status != 0) throw new System.IO.IOException(string.Format("M_Mcp2221_I2cWrite failed with error code {0}", status));
 
             // Bytes 4 and 5 of a read request hold the register count, big-endian. For example,
             // 0x00 0x03 gives 3, so the next read fetches 4 + 6 bytes.

@@ -32,9 +32,8 @@ namespace EEHxComm
                 byte[] gpioValue = Enumerable.Repeat((byte)0xff, 4).ToArray();
                 byte[] gpioFunc = Enumerable.Repeat((byte)0xff, 4).ToArray();
 
-                // Arrays pre-filled with 0xff leave gpioFunc[1] at 0xff if the call fails, and
-                // that value is then cast to ISELMode.
-                mcp2221_dll_m.MCP2221.M_Mcp2221_GetGpioSettings(handle, 0x01, gpioDir, gpioValue, gpioFunc);
+                // UART is also returned when the settings cannot be read.
+                if (mcp2221_dll_m.MCP2221.M_Mcp2221_GetGpioSettings(handle, 0x01, gpioDir, gpioValue, gpioFunc) != 0) return ISELMode.UART;
                 return (ISELMode)gpioFunc[1];
             }
             finally

@@ -89,9 +89,12 @@ namespace EEHxComm
                     case EEHxType.EE895:
                         return "EE895";
                     case EEHxType.HTE501:
-                        // Precondition: the serial number holds at least eight characters. The
-                        // eighth character picks the identifier: '2' gives HTE501, '6' HTE301, '4'
-                        // TEE501, and anything else TEE301.
+                        // Until the serial number is set the part is unknown and "???" is shown.
+                        // The serial number holds at least eight characters; the eighth picks the
+                        // identifier: '2' gives HTE501, '6' HTE301, '4' TEE501, and anything else
+                        // TEE301.
+                        if (_SerialNumber == null)
+                            return "???";
                         if (_SerialNumber[7] == '2')
                             return HTE501Identifier;
                         if (_SerialNumber[7] == '6')
@@ -117,7 +120,8 @@ namespace EEHxComm
             get { return _SerialNumber; }
             set 
             {
-                Set(ref _SerialNumber, value);
+                // The display text of an HTE501 depends on the serial number.
+                Set(ref _SerialNumber, value, nameof(SerialNumber), false, nameof(TypeForDisplay));
                 // A null serial or a non-HTE501 type leaves the flags untouched.
                 if (_Type == EEHxType.HTE501 && _SerialNumber != null)
                 {

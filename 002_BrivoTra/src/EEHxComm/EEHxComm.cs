@@ -263,7 +263,7 @@ namespace EEHxComm
                 {
                     // Parity can only be changed by closing and reopening the port; the 1 s pause
                     // separates the close from the reopen.
-                    if (parity != _lastUsedParity)
+                    if (parity != _serialPort.Parity)
                     {
                         _serialPort.Close();
                         Thread.Sleep(1000);
@@ -353,7 +353,8 @@ namespace EEHxComm
                     return false;
                 }
             }
-            catch (Exception ex)
+            // A port held by another process is left to Open, which reports it as in use.
+            catch (Exception ex) when (!(ex is UnauthorizedAccessException))
             {
                 logger.Error("Exception during communication trial: " + ex.Message);
                 return false;
@@ -510,12 +511,17 @@ namespace EEHxComm
                         byte[] rxBuffer = new byte[20];
 
                         // The reply is read only to drain the input buffer. If fewer than 20 bytes
-                        // arrive, the read timeout throws and the catch below swallows it, so
-                        // closing still ends with the fields reset.
-                        while ((n = _serialPort.Read(rxBuffer, totalBytes, rxBuffer.Length - totalBytes)) > 0)
+                        // arrive, the read timeout ends the drain and closing goes on.
+                        try
                         {
-                            totalBytes += n;
-                            if (totalBytes >= rxBuffer.Length) break;
+                            while ((n = _serialPort.Read(rxBuffer, totalBytes, rxBuffer.Length - totalBytes)) > 0)
+                            {
+                                totalBytes += n;
+                                if (totalBytes >= rxBuffer.Length) break;
+                            }
+                        }
+                        catch (TimeoutException)
+                        {
                         }
                     }
                     _modbusSerial.Dispose();
@@ -2901,12 +2907,19 @@ namespace EEHxComm
             }
             try
             {
-                byte[] buffer = new byte[8];
+                byte[] buffer = new byte[64];
                 Array.Clear(buffer, 0, buffer.Length);
                 buffer[0] = 1;
                 buffer[1] = 0x00;
-                // The disable report is always sent as 8 bytes on pipe 1, for every variant.
-                IowKitFunctions.IowKitWrite(IOW_Handle, 1, buffer, 8);
+                // The disable report goes the way ActivateI2CMode sent the enable report.
+                if (IOW_Pid == 0x1504) // IOW28
+                {
+                    IowKitFunctions.IowKitWrite(IOW_Handle, (uint)2, buffer, 64);
+                }
+                else
+                {
+                    IowKitFunctions.IowKitWrite(IOW_Handle, 1, buffer, 8);
+                }
             }
             catch
             {
@@ -3026,11 +3039,13 @@ namespace EEHxComm
         /// <returns>Result as string</returns>
         public static string DownloadJson(string address)
         {
-            var client = new TimedWebClient();
-            // The timeout is short, so a base station that does not answer makes the callers
-            // return null (or an empty result) quickly.
-            client.Timeout = 500;
-            return client.DownloadString(address);
+            using (var client = new TimedWebClient())
+            {
+                // The timeout is short, so a base station that does not answer makes the callers
+                // return null (or an empty result) quickly.
+                client.Timeout = 500;
+                return client.DownloadString(address);
+            }
         }
         #endregion
     }

@@ -37,7 +37,7 @@ namespace IOWarrior
         public delegate uint IowKitGetNumDevsDelegate();
         public delegate uint IowKitGetProductIdDelegate(IntPtr pIowHandle);
         public delegate uint IowKitGetRevisionDelegate(IntPtr pIowHandle);
-        public delegate bool IowKitGetSerialNumberDelegate(IntPtr pIowHandle, StringBuilder pSnTarget);
+        public delegate bool IowKitGetSerialNumberDelegate(IntPtr pIowHandle, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pSnTarget);
         public delegate IntPtr IowKitGetThreadHandleDelegate(IntPtr pIowHandle);
         public delegate IntPtr IowKitOpenDeviceDelegate();
         public delegate uint IowKitReadDelegate(IntPtr IowHandle, uint numPipe, byte[] buffer, uint Length);
@@ -46,7 +46,8 @@ namespace IOWarrior
         public delegate bool IowKitSetLegacyOpenModeDelegate(uint pLegacyOpenMode);
         public delegate bool IowKitSetTimeoutDelegate(IntPtr pIowHandle, uint pTimeout);
         public delegate bool IowKitSetWriteTimeoutDelegate(IntPtr pIowHandle, uint pTimeout);
-        public delegate string IowKitVersionDelegate();
+        // The driver's version text is its own static string, so it is copied and never freed.
+        public delegate IntPtr IowKitVersionDelegate();
         public delegate uint IowKitWriteDelegate(IntPtr pIowHandle, uint pNumPipe, byte[] pBuffer, uint pLength);
 
         [System.Runtime.InteropServices.DllImport("kernel32")]
@@ -203,7 +204,7 @@ namespace IOWarrior
         {
             if (_IowKitVersion != null)
             {
-                return _IowKitVersion();
+                return Marshal.PtrToStringAnsi(_IowKitVersion());
             }
             return "";
         }
