@@ -78,14 +78,14 @@ namespace EEHxComm
     /// </summary>
     public class EE240Probes
     {
-        public Dictionary<string, EE240Prober> probes { get; set; }
+        public Dictionary<string, EE240Probe> probes { get; set; }
     }
 
     /// <summary>
     /// The C# property names differ from the JSON keys, so every property needs its JsonProperty
     /// attribute to be read.
     /// </summary>
-    public class EE240Prober
+    public class EE240Probe
     {
         [JsonProperty("alertCode")]
         public long AlertCode { get; set; }

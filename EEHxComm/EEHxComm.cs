@@ -1236,9 +1236,9 @@ namespace EEHxComm
                 string jsonString = DownloadJson(IP + "getpr.json");
 
                 var ret = new EE240Probes();
-                ret.probes = new Dictionary<string, EE240Prober>();
+                ret.probes = new Dictionary<string, EE240Probe>();
 
-                foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, EE240Prober>>(jsonString))
+                foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, EE240Probe>>(jsonString))
                 {
                     ret.probes.Add(kv.Key, kv.Value);
                 }

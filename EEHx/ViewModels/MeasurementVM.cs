@@ -2583,7 +2583,7 @@ namespace EEHx.ViewModels
 
 						foreach (string probeSerNr in transmitter.Value.probes)
 						{
-							foreach (KeyValuePair<string, EEHxComm.EE240Prober> probe in probes.probes.Where(t => t.Key == probeSerNr))
+							foreach (KeyValuePair<string, EEHxComm.EE240Probe> probe in probes.probes.Where(t => t.Key == probeSerNr))
 							{
 								foreach (KeyValuePair<string, EEHxComm.MeasVal> measva in probe.Value.MeasVals)
 								{
@@ -3111,7 +3111,7 @@ namespace EEHx.ViewModels
 						//probes
 						foreach (var probeSerNr in transmitter.Value.probes)
 						{
-							foreach (KeyValuePair<string, EEHxComm.EE240Prober> probe in probes.probes.Where(t => t.Key == probeSerNr))
+							foreach (KeyValuePair<string, EEHxComm.EE240Probe> probe in probes.probes.Where(t => t.Key == probeSerNr))
 							{
 								foreach (var measva in probe.Value.MeasVals)
 								{
