@@ -165,7 +165,7 @@ namespace EEHxComm
                     // through the IsDllUnloaded check above.
                     try
                     {
-                        IowKitFunctions.IowKitCloseDevice((IntPtr)0);
+                        IowKitFunctions.IowKitCloseDevice(IntPtr.Zero);
                     }
                     catch { }
                     try
@@ -643,7 +643,7 @@ namespace EEHxComm
                     else
                     {
                         // Try to communicate with available Modbus layer
-                        ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 9, 8);
+                        ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 9, 8);
                         if (results.Length > 0)              // Read successful?
                         {
                             byte[] buffer = new byte[results.Length * 2];
@@ -670,7 +670,7 @@ namespace EEHxComm
 
                         /// Read serial number
                         foundSN = null;
-                        results = _modbusSerial.ReadHoldingRegisters(95, 00, 8); // registers 0x0..0x7 for serial number
+                        results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 00, 8); // registers 0x0..0x7 for serial number
                         if (results.Length > 0)                                           // Read successful?
                         {
                             byte[] buffer = new byte[results.Length * 2];
@@ -684,7 +684,7 @@ namespace EEHxComm
                         }
 
                         /// Read firmware version
-                        results = _modbusSerial.ReadHoldingRegisters(95, 8, 1); // register 0x8 for fw version
+                        results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 8, 1); // register 0x8 for fw version
                         // Register 8 holds major in the high byte and minor in the low byte.
                         // Example: 0x0105 gives "V1.05".
                         byte major = (byte)(results[0] >> 8);
@@ -733,14 +733,14 @@ namespace EEHxComm
             if (IOW_Pid == 0x1504) // IOW28
             {
                 buffer = new byte[64];
-                size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                write = (uint)2;        // ReportId and direction
+                size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                write = 2;        // ReportId and direction
             }
             else  // IOW40,24,56
             {
                 buffer = new byte[8];
-                size = (uint)8;
-                write = (uint)1;
+                size = 8;
+                write = 1;
             }
 
             Array.Clear(buffer, 0, buffer.Length);
@@ -796,14 +796,14 @@ namespace EEHxComm
             if (IOW_Pid == 0x1504) // IOW28
             {
                 buffer = new byte[64];
-                size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                write = (uint)2;        // ReportId and direction
+                size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                write = 2;        // ReportId and direction
             }
             else  // IOW40,24,56
             {
                 buffer = new byte[8];
-                size = (uint)8;
-                write = (uint)1;
+                size = 8;
+                write = 1;
             }
 
             // Both status bytes start at 0x80, not 0x55, so a failed read cannot look like a valid
@@ -879,14 +879,14 @@ namespace EEHxComm
             if (IOW_Pid == 0x1504) // IOW28
             {
                 buffer = new byte[64];
-                size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                write = (uint)2;        // ReportId and direction
+                size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                write = 2;        // ReportId and direction
             }
             else  // IOW40,24,56
             {
                 buffer = new byte[8];
-                size = (uint)8;
-                write = (uint)1;
+                size = 8;
+                write = 1;
             }
 
             // 7-bit addresses 8..119 are probed with address * 2, the write form. The first
@@ -925,14 +925,14 @@ namespace EEHxComm
             if (IOW_Pid == 0x1504) // IOW28
             {
                 buffer = new byte[64];
-                size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                write = (uint)2;        // ReportId and direction
+                size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                write = 2;        // ReportId and direction
             }
             else  // IOW40,24,56
             {
                 buffer = new byte[8];
-                size = (uint)8;
-                write = (uint)1;
+                size = 8;
+                write = 1;
             }
 
             // This scan starts at 7 and also requires the reply's status byte to be 0 or 1, so not
@@ -974,14 +974,14 @@ namespace EEHxComm
             if (IOW_Pid == 0x1504) // IOW28
             {
                 buffer = new byte[64];
-                size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                write = (uint)2;        // ReportId and direction
+                size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                write = 2;        // ReportId and direction
             }
             else  // IOW40,24,56
             {
                 buffer = new byte[8];
-                size = (uint)8;
-                write = (uint)1;
+                size = 8;
+                write = 1;
             }
 
             // addr stays 0 when the scan finds nothing, and the commands below then go to address
@@ -1144,13 +1144,13 @@ namespace EEHxComm
                         // The serial string is built as fields separated by '_'. Some fields are
                         // masked (0x0F, 0x1F) before printing, and two bytes are joined as one hex
                         // field.
-                        sb.AppendFormat("{0:d}_", (int)(data & 0x0F));
+                        sb.AppendFormat("{0:d}_", data & 0x0F);
                         data = ReadByte(0xAE);
                         sb.AppendFormat("{0:X2}", data);
                         data = ReadByte(0xAF);
                         sb.AppendFormat("{0:X2}_", data);
                         data = ReadByte(0xB2);
-                        sb.AppendFormat("{0:d}_", (int)(data & 0x1F));
+                        sb.AppendFormat("{0:d}_", data & 0x1F);
                         data = ReadByte(0xB0);
                         sb.AppendFormat("{0:d}_", data);
                         data = ReadByte(0xB1);
@@ -1159,13 +1159,13 @@ namespace EEHxComm
 
                     case EEHxType.EEH210:
                         data = ReadByte(0xA5);
-                        sb.AppendFormat("{0:d}_", (int)(data & 0x0F));
+                        sb.AppendFormat("{0:d}_", data & 0x0F);
                         data = ReadByte(0xA2);
                         sb.AppendFormat("{0:X2}", data);
                         data = ReadByte(0xA3);
                         sb.AppendFormat("{0:X2}_", data);
                         data = ReadByte(0xA4);
-                        sb.AppendFormat("{0:d}_", (int)(data & 0x1F));
+                        sb.AppendFormat("{0:d}_", data & 0x1F);
                         data = ReadByte(0xA6);
                         sb.AppendFormat("{0:d}_", data);
                         data = ReadByte(0xA7);
@@ -1272,14 +1272,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId and direction
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId and direction
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
 
                     if (device.Type == EEHxType.HTE501)
@@ -1407,7 +1407,7 @@ namespace EEHxComm
                     }
 
                     /// Read humidity
-                    ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 1020, 2);
+                    ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1020, 2);
 
                     // Modbus returns the float as two registers with the low word first; each
                     // register is split low byte then high byte, so BitConverter sees four
@@ -1445,14 +1445,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     if (device.Type == EEHxType.HTE501)
                     {
@@ -1591,18 +1591,18 @@ namespace EEHxComm
                 else // modbus
                 {
                     /// Read temperature
-                    ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 1002, 2);
+                    ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1002, 2);
                     // Celsius, Fahrenheit and Kelvin come from separate register pairs (1002,
                     // 1004, 1008); the device does the conversions.
                     byte[] ret1 = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                                (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
 
                     /// Read F temperature
-                    results = _modbusSerial.ReadHoldingRegisters(95, 1004, 2);
+                    results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1004, 2);
                     byte[] retF = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                                (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
                     /// Read K temperature
-                    results = _modbusSerial.ReadHoldingRegisters(95, 1008, 2);
+                    results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1008, 2);
                     byte[] retK = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                                (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
 
@@ -1645,14 +1645,14 @@ namespace EEHxComm
                         if (IOW_Pid == 0x1504) // IOW28
                         {
                             buffer = new byte[64];
-                            size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                            write = (uint)2;        // ReportId and direction
+                            size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                            write = 2;        // ReportId and direction
                         }
                         else  // IOW40,24,56
                         {
                             buffer = new byte[8];
-                            size = (uint)8;
-                            write = (uint)1;
+                            size = 8;
+                            write = 1;
                         }
 
                         Array.Clear(buffer, 0, buffer.Length);
@@ -1744,11 +1744,11 @@ namespace EEHxComm
             try
             {
                 /// Read CO2
-                ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 1060, 2);
+                ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1060, 2);
                 byte[] buffer = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                              (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
 
-                results = _modbusSerial.ReadHoldingRegisters(95, 1062, 2);
+                results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1062, 2);
                 byte[] bufRaw = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                               (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
                 CO2raw = BitConverter.ToSingle(bufRaw, 0);
@@ -1778,12 +1778,12 @@ namespace EEHxComm
             try
             {
                 /// Read pressure
-                ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 1200, 2);
+                ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1200, 2);
                 byte[] buffer = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                              (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
 
                 /// Read pressure PSI
-                results = _modbusSerial.ReadHoldingRegisters(95, 1202, 2);
+                results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 1202, 2);
                 byte[] bufPSI = new byte[] { (byte)(results[0] & 0xFF), (byte)((results[0] >> 8) & 0xFF),
                                               (byte)(results[1] & 0xFF), (byte)((results[1] >> 8) & 0xFF) };
                 pressurePSI = BitConverter.ToSingle(bufPSI, 0);
@@ -1817,14 +1817,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     if (IOW_Pid == 0x1504) // IOW28
                     {
@@ -1948,14 +1948,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     Array.Clear(buffer, 0, buffer.Length);
                     buffer[0] = 2;          // Everything is done via IOs
@@ -2030,14 +2030,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     Array.Clear(buffer, 0, buffer.Length);
                     buffer[0] = 2;          // Everything is done via IOs
@@ -2160,14 +2160,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     Array.Clear(buffer, 0, buffer.Length);
                     buffer[0] = 2;          // Everything is done via IOs
@@ -2257,14 +2257,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     Array.Clear(buffer, 0, buffer.Length);
                     buffer[0] = 2;          // Everything is done via IOs
@@ -2353,14 +2353,14 @@ namespace EEHxComm
                     if (IOW_Pid == 0x1504) // IOW28
                     {
                         buffer = new byte[64];
-                        size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                        write = (uint)2;        // ReportId
+                        size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                        write = 2;        // ReportId
                     }
                     else  // IOW40,24,56
                     {
                         buffer = new byte[8];
-                        size = (uint)8;
-                        write = (uint)1;
+                        size = 8;
+                        write = 1;
                     }
                     Array.Clear(buffer, 0, buffer.Length);
                     buffer[0] = 2;          // Everything is done via IOs
@@ -2420,14 +2420,14 @@ namespace EEHxComm
                 if (IOW_Pid == 0x1504) // IOW28
                 {
                     buffer = new byte[64];
-                    size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                    write = (uint)2;        // ReportId
+                    size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                    write = 2;        // ReportId
                 }
                 else  // IOW40,24,56
                 {
                     buffer = new byte[8];
-                    size = (uint)8;
-                    write = (uint)1;
+                    size = 8;
+                    write = 1;
                 }
 
                 byte retVal;
@@ -2563,14 +2563,14 @@ namespace EEHxComm
                 if (IOW_Pid == 0x1504) // IOW28
                 {
                     buffer = new byte[64];
-                    size = (uint)64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
-                    write = (uint)2;        // ReportId
+                    size = 64;        // Packetsize (8 Byte x 8 Bytes + ReportId)
+                    write = 2;        // ReportId
                 }
                 else  // IOW40,24,56
                 {
                     buffer = new byte[8];
-                    size = (uint)8;
-                    write = (uint)1;
+                    size = 8;
+                    write = 1;
                 }
                 if (device.Type == EEHxType.HTE501)
                 {
@@ -2765,7 +2765,7 @@ namespace EEHxComm
 
             try
             {
-                ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 5200, 1);
+                ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 5200, 1);
                 // Register 5200 is in tenths of a second; integer truncation drops fractions (155
                 // gives 15).
                 return (int)(results[0] / 10.0f);
@@ -2792,7 +2792,7 @@ namespace EEHxComm
                 // Seconds are stored as tenths. Example: 15 s is written as 150. Values above 6553
                 // s wrap in the ushort cast.
                 ushort regSampl = (ushort)(samplingRateSec * 10);
-                _modbusSerial.WriteSingleRegister(95, 5200, regSampl);
+                _modbusSerial.WriteSingleRegister(_EE895ModbusAddr, 5200, regSampl);
 
                 return true;
             }
@@ -2815,7 +2815,7 @@ namespace EEHxComm
 
             try
             {
-                ushort[] results = _modbusSerial.ReadHoldingRegisters(95, 5201, 1);
+                ushort[] results = _modbusSerial.ReadHoldingRegisters(_EE895ModbusAddr, 5201, 1);
                 return results[0];
             }
             catch
@@ -2838,7 +2838,7 @@ namespace EEHxComm
             try
             {
                 // The value is cast to ushort unchanged, so out-of-range values wrap.
-                _modbusSerial.WriteSingleRegister(95, 5201, (ushort)filterCoeff);
+                _modbusSerial.WriteSingleRegister(_EE895ModbusAddr, 5201, (ushort)filterCoeff);
 
                 return true;
             }
@@ -2880,7 +2880,7 @@ namespace EEHxComm
                 if (IOW_Pid == 0x1504) // IOW28
                 {
                     buffer[2] = 0x00;
-                    IowKitFunctions.IowKitWrite(IOW_Handle, (uint)2, buffer, 64);
+                    IowKitFunctions.IowKitWrite(IOW_Handle, 2, buffer, 64);
                 }
                 else
                 {
@@ -2914,7 +2914,7 @@ namespace EEHxComm
                 // The disable report goes the way ActivateI2CMode sent the enable report.
                 if (IOW_Pid == 0x1504) // IOW28
                 {
-                    IowKitFunctions.IowKitWrite(IOW_Handle, (uint)2, buffer, 64);
+                    IowKitFunctions.IowKitWrite(IOW_Handle, 2, buffer, 64);
                 }
                 else
                 {
@@ -3016,7 +3016,7 @@ namespace EEHxComm
             int crc = 0xFF;
             for (int i = from; i < to; i++)
             {
-                int b = (int)buffer[i];
+                int b = buffer[i];
                 for (byte j = 0; j < 8; j++)
                 {
                     if ((((crc ^ b) & 0x80)) != 0)

@@ -24,7 +24,7 @@ namespace EEHxComm
             IntPtr handle = openHandle;
             try
             {
-                if (InvalidHandle(openHandle)) handle = mcp2221_dll_m.MCP2221.M_Mcp2221_OpenByIndex(0x4D8, 0xDD, (uint)0);
+                if (InvalidHandle(openHandle)) handle = mcp2221_dll_m.MCP2221.M_Mcp2221_OpenByIndex(0x4D8, 0xDD, 0);
                 // UART is returned when no device could be opened.
                 if (InvalidHandle(handle)) return ISELMode.UART;
 
@@ -48,7 +48,7 @@ namespace EEHxComm
             IntPtr handle = openHandle;
             try
             {
-                if (InvalidHandle(openHandle)) handle = mcp2221_dll_m.MCP2221.M_Mcp2221_OpenByIndex(0x4D8, 0xDD, (uint)0);
+                if (InvalidHandle(openHandle)) handle = mcp2221_dll_m.MCP2221.M_Mcp2221_OpenByIndex(0x4D8, 0xDD, 0);
 
                 byte[] gpioDir = new byte[4];
                 byte[] gpioValue = new byte[4];
