@@ -73,14 +73,14 @@ namespace EEHx
 
             BS.Initialize();
             
-            var tmp = new MainWindow();
+            var mainWindow = new MainWindow();
             // From here on, closing the main window ends the app.
             Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
-            Application.Current.MainWindow = tmp;
-            tmp.ShowActivated = true;
-            tmp.Loaded += MainWindow_Loaded;
-            tmp.Closing += MainWindow_Closing;
-            tmp.Show();
+            Application.Current.MainWindow = mainWindow;
+            mainWindow.ShowActivated = true;
+            mainWindow.Loaded += MainWindow_Loaded;
+            mainWindow.Closing += MainWindow_Closing;
+            mainWindow.Show();
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)

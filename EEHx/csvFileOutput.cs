@@ -78,7 +78,7 @@ namespace EEHx
 
             if (_Settings.FirstLineContainsFieldNames == true)
             {
-                // The EE895 flag adds the Kelvin, pressure and CO2 columns, and the EEH310 flag
+                // The EE895 flag adds the Kelvin, pressure and CO2 columns, and the HTE501 flag
                 // adds the Kelvin and dew point columns. RHAvailable decides whether the humidity
                 // column appears.
                 strRet += CSVLine.BuildFieldNameLine(_Settings,
@@ -245,9 +245,9 @@ namespace EEHx
             // its rows twice.
             StringBuilder strRet = new StringBuilder();
 
-            foreach (var transmmitter in transmitters.transmitters)
+            foreach (var transmitter in transmitters.transmitters)
             {
-                var probes2 = transmmitter.Value.probes;
+                var probes2 = transmitter.Value.probes;
                 foreach (var probeSerNr in probes2)
                 {
                     foreach (var probe in probes.probes)
@@ -262,11 +262,11 @@ namespace EEHx
                             // from one call can carry different seconds.
                             strRet.Append(DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.name);
+                            strRet.Append(transmitter.Value.name);
                             strRet.Append(_Settings.UsedFieldSeparator);
                             // A devType of 1 is labelled Transmitter; every other value is
                             // labelled Router.
-                            if (transmmitter.Value.devType == 1)
+                            if (transmitter.Value.devType == 1)
                             {
                                 strRet.Append("Transmitter");
                             }
@@ -276,16 +276,16 @@ namespace EEHx
                             }
                             strRet.Append(_Settings.UsedFieldSeparator);
                             // The transmitter's key fills the device serial number column.
-                            strRet.Append(transmmitter.Key);
+                            strRet.Append(transmitter.Key);
                             strRet.Append(_Settings.UsedFieldSeparator);
                             // Alert code 0 maps to OK and 1 to Warning; any other value, negative
                             // ones included, is written as Alarm. The probe status further down
                             // uses the same mapping.
-                            if (transmmitter.Value.alertCode == 0)
+                            if (transmitter.Value.alertCode == 0)
                             {
                                 strRet.Append("OK");
                             }
-                            else if (transmmitter.Value.alertCode == 1)
+                            else if (transmitter.Value.alertCode == 1)
                             {
                                 strRet.Append("Warning");
                             }
@@ -294,21 +294,21 @@ namespace EEHx
                                 strRet.Append("Alarm");
                             }
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.ataiRetries);
+                            strRet.Append(transmitter.Value.ataiRetries);
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.rssiPct);
+                            strRet.Append(transmitter.Value.rssiPct);
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.rssiVal);
+                            strRet.Append(transmitter.Value.rssiVal);
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.updateIntervalSecs);
+                            strRet.Append(transmitter.Value.updateIntervalSecs);
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.age);
+                            strRet.Append(transmitter.Value.age);
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.voltBattery);
+                            strRet.Append(transmitter.Value.voltBattery);
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.upTime); // secs
+                            strRet.Append(transmitter.Value.upTime); // secs
                             strRet.Append(_Settings.UsedFieldSeparator);
-                            strRet.Append(transmmitter.Value.totalTxDur);
+                            strRet.Append(transmitter.Value.totalTxDur);
                             strRet.Append(_Settings.UsedFieldSeparator);
                             // ProbeType is padded to three digits, so 7 becomes EE007.
                             strRet.Append("EE" + probe.Value.ProbeType.ToString("D3"));
@@ -342,7 +342,7 @@ namespace EEHx
                             strRet.Append(_Settings.UsedFieldSeparator);
                             // The E2 bus voltage comes from the transmitter, not the probe, so all
                             // probes of one transmitter show the same supply voltage.
-                            strRet.Append(transmmitter.Value.voltE2Bus);
+                            strRet.Append(transmitter.Value.voltE2Bus);
                             strRet.Append(_Settings.UsedFieldSeparator);
                             // meas.Key is converted to an int and cast to MeasurandCodes.
                             // GetDescription returns the member's Description text or else its
@@ -583,7 +583,7 @@ namespace EEHx
         /// <param name="pSettings">file settings</param>
         /// <param name="deviceEE895">if true we have Sample,Temperature,Pressure,CO2; if false we have just a Sample,Temperature file</param>
         /// <returns>CSV header</returns>
-        public static string BuildFieldNameLine(CSVSettings pSettings, bool deviceEE895, bool RHAvail, bool deviceEEH310)
+        public static string BuildFieldNameLine(CSVSettings pSettings, bool deviceEE895, bool RHAvail, bool deviceHTE501)
         {
             // Separators come after each fixed column and before each optional group, so no
             // separator trails the last label. With RHAvail false and both flags false, the header
@@ -608,7 +608,7 @@ namespace EEHx
             strRet.Append("Temperature [deg C]");
             strRet.Append(pSettings.UsedFieldSeparator);
             strRet.Append("Temperature [deg F]");
-            // If both flags are set, the EE895 group is followed by the EEH310 group.
+            // If both flags are set, the EE895 group is followed by the HTE501 group.
             if (deviceEE895)
             {
                 strRet.Append(pSettings.UsedFieldSeparator);
@@ -622,7 +622,7 @@ namespace EEHx
                 strRet.Append(pSettings.UsedFieldSeparator);
                 strRet.Append("CO2 raw [ppm]");
             }
-            if (deviceEEH310)
+            if (deviceHTE501)
             {
                 strRet.Append(pSettings.UsedFieldSeparator);
                 strRet.Append("Temperature [K]");

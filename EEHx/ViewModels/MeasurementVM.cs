@@ -1500,16 +1500,16 @@ namespace EEHx.ViewModels
 							case var valueCase when valueCase >= 0 && valueCase < 3:
 								samplingRate = 2.0;
 								break;
-							case var valueCase1 when valueCase1 >= 3 && valueCase1 < 6:
+							case var valueCase when valueCase >= 3 && valueCase < 6:
 								samplingRate = 1.0;
 								break;
-							case var valueCase2 when valueCase2 >= 6 && valueCase2 < 9:
+							case var valueCase when valueCase >= 6 && valueCase < 9:
 								samplingRate = 0.5;
 								break;
-							case var valueCase3 when valueCase3 >= 9 && valueCase3 < 12:
+							case var valueCase when valueCase >= 9 && valueCase < 12:
 								samplingRate = 0.25;
 								break;
-							case var valueCase4 when valueCase4 >= 12 && valueCase4 < 15:
+							case var valueCase when valueCase >= 12 && valueCase < 15:
 								samplingRate = 0.1;
 								break;
 							default:
@@ -1731,7 +1731,7 @@ namespace EEHx.ViewModels
 			_ResetChartCommand = new RelayCommand("Reset view", HandleResetChart, CanResetChart);
 			_ResetViewCommand = new RelayCommand("Reset view", HandleResetView, CanResetView);
 			_ClearChartDataCommand = new RelayCommand("Clear charts", HandleClearCharts, CanClearCharts);
-			_ShowTutorialCommand = new RelayCommand("Show Tutorial", HanldeShowTutorial, CanShowTutorial);
+			_ShowTutorialCommand = new RelayCommand("Show Tutorial", HandleShowTutorial, CanShowTutorial);
 			_StartPauseContinueLogCommand = new RelayCommand("Start", HandleSPCLog, CanSPCLog);
 			_StopLogCommand = new RelayCommand("Stop", HandleStopLog, CanStopLog);
 			_SelectLogFileCommand = new RelayCommand("Select logfile", HandleSelectLogFile, CanSelectLogFile);
@@ -3174,11 +3174,11 @@ namespace EEHx.ViewModels
 
 					// E.g. values 41.3 to 47.8 with offset 5 give limits 36 and 53; Math.Round
 					// rounds midpoints to the even neighbour.
-					double lwHum = HumidityMeasVals.Select(a => a.Value).Max();
-					double lwHum2 = HumidityMeasVals.Select(a => a.Value).Min();
+					double maxHumidity = HumidityMeasVals.Select(a => a.Value).Max();
+					double minHumidity = HumidityMeasVals.Select(a => a.Value).Min();
 
-					HumidityMax = (int)Math.Round(lwHum + _HumidityOffset, 0);
-					HumidityMin = (int)Math.Round(lwHum2 - _HumidityOffset, 0);
+					HumidityMax = (int)Math.Round(maxHumidity + _HumidityOffset, 0);
+					HumidityMin = (int)Math.Round(minHumidity - _HumidityOffset, 0);
 				}
 
 				//temperature
@@ -3382,7 +3382,7 @@ namespace EEHx.ViewModels
 		/// working directory; the HTEx/TEEx entry picks the TEE501 or HTE501 file by the connected
 		/// device, and the EEHx and serial interfaces open nothing.
 		/// </summary>
-		private void HanldeShowTutorial(object obj)
+		private void HandleShowTutorial(object obj)
 		{
 			try
 			{
@@ -3447,9 +3447,9 @@ namespace EEHx.ViewModels
 				{
 					foreach (var plotModel in ListofPlots)
 					{
-						foreach (var Serie in plotModel.Series)
+						foreach (var series in plotModel.Series)
 						{
-							((OxyPlot.Series.DataPointSeries)((LineSeries)Serie)).Points.Clear();
+							((LineSeries)series).Points.Clear();
 						}
 					}
 				}
